@@ -32,6 +32,10 @@ IDPuQgSQuwK0lOkqvVpSKctvEoC+Hgu5PO59HT7gVeCLH8KsS5ZSdnl+mA==
     /// fails with an exception instead of waiting.
     /// </summary>
     private static readonly HttpClient TrialClient = new() { Timeout = TimeSpan.FromSeconds(20) };
+    /// <summary>
+    /// The licence server's address; TORDALIO_LICENSE_SERVER points a run at another one.
+    /// </summary>
+    private static string LicenseServer => Environment.GetEnvironmentVariable("TORDALIO_LICENSE_SERVER") ?? "https://licensing.example/";
 
     /// <summary>
     /// The trial clock lives in the per-account profile folder, while the activation itself lives
@@ -176,7 +180,7 @@ IDPuQgSQuwK0lOkqvVpSKctvEoC+Hgu5PO59HT7gVeCLH8KsS5ZSdnl+mA==
         if (!Regex.IsMatch(installationId, "^[0-9A-Fa-f]{4}(?:-[0-9A-Fa-f]{4}){5}$"))
             throw new InvalidDataException("The computer installation ID is not valid.");
         using var response = await TrialClient.PostAsJsonAsync(
-            "https://licensing.example/api/trial", new { installationId });
+            LicenseServer + "api/trial", new { installationId });
         // The body is read before the status check so a server error message can be shown; a body
         // that is not JSON throws here instead.
         var result = await response.Content.ReadFromJsonAsync<TrialStartResponse>();
