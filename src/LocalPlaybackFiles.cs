@@ -2,6 +2,8 @@
  * Refuses songs whose files are not held locally, judged by their file attributes; CheckSong
  * checks the song and, for an .mp3, an existing .cdg companion.
  */
+using System.IO;
+
 namespace TordaLio;
 
 public static class LocalPlaybackFiles

@@ -64,6 +64,30 @@ internal sealed partial class MachineLicenseStore
         finally { if (File.Exists(temp)) File.Delete(temp); }
     }
 
+    /// <summary>
+    /// Reads the record that Save writes, falling back to the .last-good copy. A record bound to
+    /// another machine GUID, or whose token no longer validates for its identity, gives null.
+    /// </summary>
+    internal (MachineActivation Activation, HosterLicense License)? Load()
+    {
+        foreach (string path in new[] { FilePath, FilePath + ".last-good" })
+        {
+            try
+            {
+                if (!File.Exists(path)) continue;
+                var activation = JsonSerializer.Deserialize<MachineActivation>(File.ReadAllText(path));
+                if (activation == null || activation.MachineBinding != Binding) continue;
+                string token = Encoding.UTF8.GetString(ProtectedData.Unprotect(
+                    Convert.FromBase64String(activation.ProtectedToken), null, DataProtectionScope.LocalMachine));
+                var license = validate(token, Id(activation.Kind, activation.Seed));
+                if (license != null) return (activation, license);
+            }
+            catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or JsonException
+                                           or CryptographicException or FormatException or PlatformNotSupportedException) { }
+        }
+        return null;
+    }
+
     internal bool Migrate(string profileFolder)
     {
         // An existing machine record counts as success without reading the profile.

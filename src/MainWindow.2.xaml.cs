@@ -104,13 +104,21 @@ public partial class MainWindow
         return item;
     }
 
-    private bool SaveRotation(bool restorePlayed = false, bool clear = false)
+    /// <summary>
+    /// announce and askBeforeDiscardingNextSinger let the stage ticker be refreshed for the new
+    /// order; callers that refreshed it themselves pass false. saveShare false leaves the permanent
+    /// singer-song archive to a caller that records history itself, toast false reports a failure
+    /// in the status tooltip instead of a message box, and authoritative false keeps the backup of
+    /// the previous save.
+    /// </summary>
+    private bool SaveRotation(bool restorePlayed = false, bool clear = false, bool saveShare = true, bool announce = true,
+        bool toast = true, bool askBeforeDiscardingNextSinger = true, bool authoritative = true)
     {
         // After the shutdown save has run, later calls report success without writing, so that
         // save is the last one.
         if (_rotationShutdownSaved) return true;
         // The ticker refresh is skipped when restoring played songs or clearing the rotation.
-        if (!restorePlayed && !clear) RefreshNextSingerTicker(true);
+        if (!restorePlayed && !clear && announce && askBeforeDiscardingNextSinger) RefreshNextSingerTicker(true);
         var temporaryFile = RotationStorageFile + ".tmp";
         try
         {
@@ -123,7 +131,7 @@ public partial class MainWindow
             // is left out of the file.
             foreach (var pair in _singerPlaylists.Where(pair => !ordered.ContainsKey(pair.Key))) ordered.Add(pair.Key, pair.Value);
             // The archive is given the full rotation before restoring or clearing changes it.
-            _singerSongArchive.Remember(ordered);
+            if (saveShare) _singerSongArchive.Remember(ordered);
             if (restorePlayed)
             {
                 // Return every song sung this session to its singer's list.
@@ -151,7 +159,7 @@ public partial class MainWindow
             File.WriteAllText(temporaryFile, json);
             // The previous main file is copied to the backup before it is replaced, so the backup
             // holds the save before this one.
-            if (File.Exists(RotationStorageFile)) File.Copy(RotationStorageFile, RotationBackupFile, overwrite: true);
+            if (authoritative && File.Exists(RotationStorageFile)) File.Copy(RotationStorageFile, RotationBackupFile, overwrite: true);
             File.Move(temporaryFile, RotationStorageFile, overwrite: true);
             // After a restore or a clear, the backup is overwritten with the new content, so a
             // fallback load cannot bring back the older rotation.
@@ -160,7 +168,8 @@ public partial class MainWindow
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
         {
-            SilentMessageBox.Show($"The singer and playlist change is active now but could not be saved for next time.\n\n{ex.Message}",
+            if (!toast) ShowStatusText.ToolTip = "The singer rotation could not be saved: " + ex.Message;
+            else SilentMessageBox.Show($"The singer and playlist change is active now but could not be saved for next time.\n\n{ex.Message}",
                 "Save Singer Rotation", MessageBoxButton.OK, MessageBoxImage.Warning);
             return false;
         }

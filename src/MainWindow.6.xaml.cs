@@ -6,7 +6,6 @@
  * MediaOpened. RenderMirrorCdgFrame snaps the preview back to the stage position when they drift
  * apart, and StopMirrorPlayback resets the panel.
  */
-using CdgPlayer;
 using NAudio.Wave;
 using SoundTouch;
 using System;
