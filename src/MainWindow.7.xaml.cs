@@ -132,7 +132,7 @@ public partial class MainWindow : Window, IComponentConnector
     /// then starting restarts the countdown, so a burst of calls gives one tick after the last
     /// call. Calls made before the timer exists are dropped.
     /// </summary>
-    private void QueueMp4KaraokeChange()
+    private void QueueMp4KaraokeImport()
     {
         Dispatcher.BeginInvoke(new Action(() =>
         {
@@ -289,6 +289,24 @@ public partial class SongAssignment
     /// </summary>
     public string DurationText => EstimateMp3Duration(FilePath);
     public string FormatText => GetKaraokeFormat(FilePath);
+
+    /// <summary>
+    /// Estimated from the size of the song's .mp3 (or the .mp3 beside it) and the bit rate of its
+    /// first frame; "—" when there is none to read.
+    /// </summary>
+    private static string EstimateMp3Duration(string filePath)
+    {
+        var mp3 = string.IsNullOrWhiteSpace(filePath) ? string.Empty : Path.ChangeExtension(filePath, ".mp3");
+        try
+        {
+            if (!File.Exists(mp3)) return "—";
+            using var stream = File.OpenRead(mp3);
+            if (Mp3Frame.LoadFromStream(stream) is not { BitRate: > 0 } frame) return "—";
+            var duration = TimeSpan.FromSeconds((stream.Length - frame.FileOffset) * 8d / frame.BitRate);
+            return $"{(int)duration.TotalMinutes}:{duration.Seconds:00}";
+        }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { return "—"; }
+    }
 
     public SongAssignment(string title, string artist, int keyChange = 0, string filePath = "")
     {

@@ -104,6 +104,70 @@ public partial class MainWindow : Window
     /// Cancelled in MainWindow_Closing only after every save has succeeded.
     /// </summary>
     private readonly CancellationTokenSource _startupScanCancellation = new();
+    /// <summary>
+    /// The stage window runs on its own thread; it is null until MainWindow_Loaded opens it and
+    /// again once it closes.
+    /// </summary>
+    private StagePlaybackHost? _stageWindow;
+    private FillerMusicWindow? _fillerWindow;
+    private FillerMusicWindow? _quickPlayWindow;
+    private CdgRenderer? _mirrorCdgRenderer;
+    private CancellationTokenSource? _songScanCancellation;
+    private DispatcherTimer? _mp4KaraokeChangeTimer;
+    private DispatcherTimer? _mp4KaraokePollTimer;
+    private FileSystemWatcher? _mp4KaraokeWatcher;
+    private bool _mp4KaraokeScanRunning;
+    private Task<Dictionary<string, Song[]>>? _historySongLookupTask;
+    private Dictionary<string, Song>? _historyPathLookup;
+    private string[]? _historySearchPaths;
+    private bool _historyImportInProgress;
+    private string? _playbackHistoryReadError;
+    private bool _playbackHistoryFromBackup;
+    /// <summary>
+    /// The singer and song on stage now; SavePendingSingerPerformance records and clears them.
+    /// </summary>
+    private string? _playingQueuedSinger;
+    private SongAssignment? _playingQueuedAssignment;
+    private bool _playingQueuedHasStarted;
+    private bool _playingQueuedHistorySaved;
+    private string? _currentlyPlayingSinger;
+    private string? _tickerAnchorSinger;
+    private string? _tickerLastCompletedSinger;
+    private string? _lastTickerRotationSnapshot;
+    private bool _nextSingerTickerEnabled;
+    private bool _isReorderingSingers;
+    private bool _isSeekingSongProgress;
+    private bool _rotationShutdownSaved;
+    private bool _volumeSettingsReady;
+    private int _playRequestVersion;
+    private int _songSearchVersion;
+    private int _playerKeyChange;
+    private bool _quickEffectIsPlaying;
+    private bool _quickPlayActive;
+    private bool _fillerEnabled;
+    private bool _fillerIsPlaying;
+    private bool _fillerIsPaused;
+    private bool _fillerMuted;
+    private bool _fillerMutedForProgramAudio;
+    private bool _fillerTrackLoaded;
+    private bool _fillerHandoffActive;
+    private double _fillerHandoffStartRemaining;
+    private bool _fillerPreRollStartedForTrack;
+    private bool _pauseFillerAfterFade;
+    private bool _advanceFillerAfterProgramAudio;
+    private double _fillerTargetVolume;
+    private TimeSpan _fillerResumePosition;
+    private int _fillerShuffleIndex;
+    private string _currentFillerTrackPath = string.Empty;
+    /// <summary>
+    /// A filler track started part-way opens this many seconds in.
+    /// </summary>
+    private const double FillerStartOffsetSeconds = 30;
+    /// <summary>
+    /// Karaoke plays at this share of its level while a quick effect sounds; a seek is also kept
+    /// this many seconds short of the end.
+    /// </summary>
+    private const double KaraokeVolumeDuringQuickEffect = 0.35;
 
     public MainWindow(HosterLicense license)
     {
