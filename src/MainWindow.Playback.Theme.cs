@@ -189,11 +189,8 @@ public partial class MainWindow
         NowPlayingTitleText.Text = hasSong ? title! : "NO SONG PLAYING";
         NowPlayingArtistText.Text = hasSong ? artist ?? string.Empty : "Ready for the next singer";
     }
-    private void RefreshQueuedTrackDisplay()
+    private SongAssignment? UpNextSong()
     {
-        // Leaves the display alone while the stage window reports an active track. With no stage
-        // window the comparison with true is false, so the refresh goes on.
-        if(_stageWindow?.HasActiveTrack==true)return;
         var song=SingerSongsList.SelectedItem as SongAssignment;
         // A selection without a file path falls back to the first song in the selected singer's
         // playlist that has one. If the singer has no playlist, the pathless selection stays and
@@ -202,6 +199,14 @@ public partial class MainWindow
         {
             if(_singerPlaylists.TryGetValue(_selectedSinger,out var songs))song=songs.FirstOrDefault(item=>!string.IsNullOrWhiteSpace(item.FilePath));
         }
+        return song;
+    }
+    private void RefreshQueuedTrackDisplay()
+    {
+        // Leaves the display alone while the stage window reports an active track. With no stage
+        // window the comparison with true is false, so the refresh goes on.
+        if(_stageWindow?.HasActiveTrack==true)return;
+        var song=UpNextSong();
         // With no song the key is 0. Values outside -12 to 12 are clamped, so 15 becomes 12 and
         // shows "+12"; positive numbers get an explicit plus, negatives carry their own minus and
         // 0 shows plainly.

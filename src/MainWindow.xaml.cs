@@ -137,6 +137,7 @@ public partial class MainWindow : Window
     private bool _nextSingerTickerEnabled;
     private bool _isReorderingSingers;
     private bool _isSeekingSongProgress;
+    private bool _songPaused;
     private bool _rotationShutdownSaved;
     private bool _volumeSettingsReady;
     private int _playRequestVersion;
