@@ -52,6 +52,8 @@ public partial class MainWindow : Window
     private readonly DispatcherTimer _songProgressTimer = new() { Interval = TimeSpan.FromMilliseconds(250) };
     private readonly List<AdvertisementSlot> _adImages = [];
     private List<AdvertisementSlot> _adSlots = [];
+    private AdvertisementSlot? _heldAd;
+    private int _adFlipSeconds;
     /// <summary>
     /// Slot i of the path and name arrays pairs with QuickEffect i in _quickEffectButtons, so all
     /// three must keep their length of 20.
