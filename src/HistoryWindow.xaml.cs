@@ -410,20 +410,21 @@ namespace TordaLio
         private void RefreshAfterHistoryAction(string name, string destination)
         {
             _songRequestVersion++;
-            _history = _history.OrderBy(entry => entry.Singer.Equals(destination, StringComparison.OrdinalIgnoreCase) ? 0 : 1)
-                .Where(entry => destination != null || !entry.Singer.Equals(name, StringComparison.OrdinalIgnoreCase))
-                .Select(entry => entry.Singer.Equals(name, StringComparison.OrdinalIgnoreCase) ? entry with { Singer = destination } : entry)
+            _history = _history.OrderBy(entry => entry.Singer.Trim().Equals(destination, StringComparison.OrdinalIgnoreCase) ? 0 : 1)
+                .Where(entry => destination != null || !entry.Singer.Trim().Equals(name, StringComparison.OrdinalIgnoreCase))
+                .Select(entry => entry.Singer.Trim().Equals(name, StringComparison.OrdinalIgnoreCase) ? entry with { Singer = destination } : entry)
                 .ToArray();
             _songsSungThisSession = _songsSungThisSession
-                .Where(entry => destination != null || !entry.Singer.Equals(name, StringComparison.OrdinalIgnoreCase))
-                .Select(entry => entry.Singer.Equals(name, StringComparison.OrdinalIgnoreCase) ? entry with { Singer = destination } : entry)
+                .Where(entry => destination != null || !entry.Singer.Trim().Equals(name, StringComparison.OrdinalIgnoreCase))
+                .Select(entry => entry.Singer.Trim().Equals(name, StringComparison.OrdinalIgnoreCase) ? entry with { Singer = destination } : entry)
                 .ToArray();
             _knownSingerNames = _knownSingerNames
                 .Where(item => destination != null || !item.Equals(name, StringComparison.OrdinalIgnoreCase))
                 .Select(item => item.Equals(name, StringComparison.OrdinalIgnoreCase) ? destination : item)
                 .ToArray();
-            // Here rows are grouped by their stored Singer text, without trimming.
-            _historyBySinger = _history.GroupBy(entry => entry.Singer, StringComparer.OrdinalIgnoreCase)
+            // Regroups with the same rules as the initial load: blank singers dropped, names trimmed.
+            _historyBySinger = _history.Where(entry => !string.IsNullOrWhiteSpace(entry.Singer))
+                .GroupBy(entry => entry.Singer.Trim(), StringComparer.OrdinalIgnoreCase)
                 .ToDictionary(group => group.Key, group => group.ToArray(), StringComparer.OrdinalIgnoreCase);
             _allSingers = _historyBySinger.Keys.Concat(_knownSingerNames).Distinct(StringComparer.OrdinalIgnoreCase)
                 .OrderBy(item => item, StringComparer.OrdinalIgnoreCase).ToArray();
