@@ -611,6 +611,11 @@ namespace TordaLio
             var singerHistory = _historyBySinger.TryGetValue(singer, out var entries)
                 ? entries
                 : Array.Empty<KaraokeHistoryEntry>();
+            // Plays marked while the window is open are only in the session list; those already
+            // among the history rows are not counted again.
+            singerHistory = singerHistory.Concat(_songsSungThisSession
+                .Where(played => string.Equals(played.Singer?.Trim(), singer, StringComparison.OrdinalIgnoreCase))
+                .Except(singerHistory)).ToArray();
 
             // Rows group by normalized path, or by title and artist joined with U+001F when no
             // path is stored, so repeats of a song collapse into one row. The separator keeps "AB"
