@@ -927,14 +927,13 @@ namespace TordaLio
         }
 
         /// <summary>
-        /// Capped at three playable songs, enough for ResolveCatalogSong to tell one match from
-        /// several.
+        /// Every playable song, so ResolveCatalogSong checks the disc id of each copy.
         /// </summary>
         private Song[] FindPlayableMatches(string title, string artist)
         {
             if (!_catalogByTitleArtist.TryGetValue((title, artist), out var matchingSongs))
                 return Array.Empty<Song>();
-            return matchingSongs.Where(song => File.Exists(song.FilePath)).Take(3).ToArray();
+            return matchingSongs.Where(song => File.Exists(song.FilePath)).ToArray();
         }
 
         private static string NormalizeSongText(string value)
