@@ -123,7 +123,8 @@ public partial class MainWindow
             resources["Panel2Brush"]=theme.Equals("Christmas",StringComparison.OrdinalIgnoreCase)?Gradient("#F03F5B42","#F0142018"):theme.Equals("Thanksgiving",StringComparison.OrdinalIgnoreCase)?Gradient("#F0804A1E","#F02D1A10"):Gradient("#F02F5480","#F011213A");
             resources["BorderBrush"]=theme.Equals("Thanksgiving",StringComparison.OrdinalIgnoreCase)?Gradient("#FFFFE0A0","#FFB94B1A"):theme.Equals("Christmas",StringComparison.OrdinalIgnoreCase)?Gradient("#FFFFE5BE","#FFC2253D"):Gradient("#FFFFFFFF","#FFDC293B");
             foreach(var pair in p)resources[pair.Key]=BrushFrom(pair.Value);
-            resources["HistoryGridTextBrush"]=theme.Equals("Fourth of July",StringComparison.OrdinalIgnoreCase)?BrushFrom("#FF102C50"):BrushFrom("#FFFFE5BE");resources["ButtonTextBrush"]=BrushFrom("#FFFFFFFF");SetHistorySingerAreaColors(false);RefreshShowStatusColor();RefreshRivetedBorders(this);return;
+            // The grid text is set after SetHistorySingerAreaColors, which would copy YellowBrush over it.
+            resources["ButtonTextBrush"]=BrushFrom("#FFFFFFFF");SetHistorySingerAreaColors(false);resources["HistoryGridTextBrush"]=theme.Equals("Fourth of July",StringComparison.OrdinalIgnoreCase)?BrushFrom("#FF102C50"):BrushFrom("#FFFFE5BE");RefreshShowStatusColor();RefreshRivetedBorders(this);return;
         }
         if(theme.Equals("Military",StringComparison.OrdinalIgnoreCase))
         { resources["CurrentTheme"]=theme;resources["MilitaryStarBrush"]=Brushes.White;resources["BgBrush"]=Gradient("#FF20291D","#FF090D09");resources["PanelBrush"]=CreateMilitaryPanelBrush();resources["Panel2Brush"]=Gradient("#FF718A4D","#FF2E4227");resources["BorderBrush"]=Gradient("#FFFFFFFF","#FFE0AD18");
