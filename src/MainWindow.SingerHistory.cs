@@ -111,6 +111,9 @@ public partial class MainWindow
             _songsSungThisSession[index] = CorrectSingerName(_songsSungThisSession[index]);
         try
         {
+            // An unreadable history file is kept: the in-memory list would replace it with less.
+            if (_playbackHistoryReadError is not null)
+                throw new IOException(_playbackHistoryReadError);
             // Commit the resolved name to the durable local history itself, not only through the next
             // ordinary whole-file rewrite.
             File.WriteAllText(PlaybackHistoryFile + ".tmp",
