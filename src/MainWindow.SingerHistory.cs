@@ -292,8 +292,8 @@ public partial class MainWindow
         }
         catch (IOException exception)
         {
-            // Only an IOException is caught here. The ready flag is still set afterwards, so later
-            // changes save the current slider values over the unread file.
+            // Only an IOException is caught here. The ready flag is still set afterwards, but the
+            // store refuses to save over the unread file.
             ShowStatusText.ToolTip = exception.Message;
         }
         _volumeSettingsReady = true;
