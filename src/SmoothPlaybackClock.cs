@@ -45,8 +45,9 @@ internal sealed class SmoothPlaybackClock {
 		}
 		if (milliseconds != lastSampleTime) {
 			// A report that lags behind the projection is ignored, so the clock keeps going
-			// forward.
-			monotonicMilliseconds = Math.Max(projected, milliseconds);
+			// forward. The projection is held to the same cap as the shown time, so a stall does
+			// not store time that was never shown.
+			monotonicMilliseconds = Math.Max(Math.Max(monotonicMilliseconds, Math.Min(projected, lastSampleTime + 500 * Math.Max(1, rate))), milliseconds);
 			lastSampleTime = milliseconds;
 			lastStopwatchTicks = now;
 			projected = monotonicMilliseconds;

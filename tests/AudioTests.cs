@@ -102,4 +102,16 @@ public class AudioTests
         clock.Reset();
         Assert.False(clock.IsActive);
     }
+
+    [Fact]
+    public void StageClockKeepsNoUnshownTimeAfterThePlayerStalls()
+    {
+        var clock = new SmoothPlaybackClock();
+        clock.Reset();
+        clock.Sample(0, true, 1);
+        Thread.Sleep(800);
+        Assert.Equal(500, clock.Sample(0, true, 1));
+        clock.Sample(100, true, 1);
+        Assert.Equal(500, clock.Sample(100, false, 1));
+    }
 }
