@@ -168,14 +168,15 @@ internal sealed class CdgRenderer
         if (horizontal == 0 && vertical == 0) return false;
         var fillColor = (byte)(data[0] & 0x0F);
         // A snapshot is needed because source and target overlap in the same array. Positive
-        // offsets move content right or down by one tile. Vacated cells get the fill colour only
-        // in fill mode and otherwise keep their old values; the border is never moved.
+        // offsets move content right or down by one tile. Vacated cells get the fill colour in
+        // fill mode; in copy mode they take what scrolled off the other edge. The border is never
+        // moved.
         var old = (byte[])_pixels.Clone();
         for (var y = 0; y < ContentHeight; y++)
         for (var x = 0; x < ContentWidth; x++)
         {
-            var sourceX = x - horizontal;
-            var sourceY = y - vertical;
+            var sourceX = fill ? x - horizontal : (x - horizontal + ContentWidth) % ContentWidth;
+            var sourceY = fill ? y - vertical : (y - vertical + ContentHeight) % ContentHeight;
             var target = (ContentY + y) * ScreenWidth + ContentX + x;
             if (sourceX is >= 0 and < ContentWidth && sourceY is >= 0 and < ContentHeight)
                 _pixels[target] = old[(ContentY + sourceY) * ScreenWidth + ContentX + sourceX];
