@@ -210,6 +210,8 @@ public static class KaraokeSongFileFinder
     private static FileEntry[] ScanRoots(IEnumerable<string> roots)
     {
         var files = new List<FileEntry>();
+        // A root nested inside another is walked twice; each file is indexed once.
+        var seen = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
         var options = new EnumerationOptions
         {
             RecurseSubdirectories = true,
@@ -238,7 +240,7 @@ public static class KaraokeSongFileFinder
                     var isDedicatedMp4 = extension.Equals(
                         ".mp4",
                         StringComparison.OrdinalIgnoreCase);
-                    if (isDedicatedMp4 != dedicatedMp4)
+                    if (isDedicatedMp4 != dedicatedMp4 || !seen.Add(path))
                         continue;
 
                     var name = Path.GetFileNameWithoutExtension(path);
