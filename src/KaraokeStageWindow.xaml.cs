@@ -617,8 +617,9 @@ public partial class KaraokeStageWindow : Window
 
         StopSong();
         _isAdvertisement = false;
-        _hasActiveTrack = true;
         (string mediaPath, string? graphicsPath) = PrepareTrackFiles(song.FilePath);
+        // Set only once the files are ready, so a preparation that throws leaves no active track.
+        _hasActiveTrack = true;
         CurrentMediaPath = mediaPath;
         CurrentGraphicsPath = graphicsPath;
         _vlcVideoOutput = IsVideo(mediaPath);
