@@ -330,13 +330,17 @@ public partial class MainWindow : Window
 
 		// Replaces the first earlier entry for the same singer and file path, compared
 		// case-insensitively, instead of adding a second one.
+		KaraokeHistoryEntry? previous = null;
+		int previousIndex = -1, previousSessionIndex = -1;
 		if (updateSavedPerformance)
 		{
-			var previous = _localPlaybackHistory.FirstOrDefault(item =>
+			previous = _localPlaybackHistory.FirstOrDefault(item =>
 				item.Singer.Equals(singerName.Trim(), StringComparison.OrdinalIgnoreCase) &&
 				item.SongPath.Equals(assignment.FilePath, StringComparison.OrdinalIgnoreCase));
 			if (previous != null)
 			{
+				previousSessionIndex = _songsSungThisSession.IndexOf(previous);
+				previousIndex = _localPlaybackHistory.IndexOf(previous);
 				_songsSungThisSession.Remove(previous);
 				_localPlaybackHistory.Remove(previous);
 			}
@@ -371,6 +375,12 @@ public partial class MainWindow : Window
 			// IO and access errors are handled this way.
 			_localPlaybackHistory.Remove(entry);
 			_songsSungThisSession.Remove(entry);
+			// The earlier entry this one replaced goes back where it was.
+			if (previous != null)
+			{
+				_localPlaybackHistory.Insert(previousIndex, previous);
+				if (previousSessionIndex >= 0) _songsSungThisSession.Insert(previousSessionIndex, previous);
+			}
 			ShowStatusText.Text = "HISTORY SAVE FAILED";
 			ShowStatusText.ToolTip = "Singer history could not be saved: " + ex.Message;
 			return false;
