@@ -35,7 +35,8 @@ public partial class MainWindow
             return;
         }
 
-        var targetSeconds = Math.Clamp(SongProgressBar.Value, 0, Math.Max(0, duration.TotalSeconds - KaraokeVolumeDuringQuickEffect));
+        // A drag stops half a second short of the end, where releasing finishes the song instead.
+        var targetSeconds = Math.Clamp(SongProgressBar.Value, 0, Math.Max(0, duration.TotalSeconds - 0.5));
         _stageWindow.SeekTo(TimeSpan.FromSeconds(targetSeconds));
         // The label shows the slider's own value, which can differ from the clamped seek target.
         SongProgressTimeText.Text = $"{FormatSongTime(TimeSpan.FromSeconds(SongProgressBar.Value))} / {FormatSongTime(duration)}";
