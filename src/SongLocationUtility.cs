@@ -414,8 +414,9 @@ internal sealed class KaraokeAudio : IDisposable
       // The flag is set first so that stopping the device below does not raise Ended or Failed.
       _disposed = true;
       _clock.Stop();
-      _output!.Stop();
-      _output.Dispose();
+      // A Seek whose new device failed to open leaves no output, but the reader is still closed.
+      _output?.Stop();
+      _output?.Dispose();
       _reader.Dispose();
    }
 }
