@@ -52,8 +52,12 @@ internal static class KaraokeTailAnalysis
         });
         if (!process.Start()) return null;
         var reader = process.StandardError.ReadToEndAsync();
-        // Waits at most 90 seconds for ffmpeg's log, else gives null.
-        if (await Task.WhenAny(reader, Task.Delay(90000, cancellation)) != reader) return null;
+        // Waits at most 90 seconds for ffmpeg's log, else kills ffmpeg and gives null.
+        if (await Task.WhenAny(reader, Task.Delay(90000, cancellation)) != reader)
+        {
+            try { if (!process.HasExited) process.Kill(true); } catch (InvalidOperationException) { }
+            return null;
+        }
         var log = await reader;
         await process.WaitForExitAsync(cancellation);
         if (process.ExitCode != 0) return null;
