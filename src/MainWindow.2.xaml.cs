@@ -311,13 +311,14 @@ public partial class MainWindow
             // Applied before caching, so the songs are available even if the local copy cannot be
             // written.
             ApplyImportedCatalog(imported);
+            string? cacheFailure = null;
             try { await Task.Run(() => JustKaraokeRepository.SaveCachedImport(imported)); }
-            catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { ShowStatusText.ToolTip = "Catalog loaded, but this computer could not save its local catalog copy."; }
+            catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { cacheFailure = "Catalog loaded, but this computer could not save its local catalog copy."; }
             _showAllSongs = true;
             ShowStatusText.Text = $"{_songLibrary.Count:N0} SONGS";
             RefreshShowStatusColor();
             RefreshSongSearchResults();
-            ShowStatusText.ToolTip = "Song catalog loaded. Singer names and history are managed in Hoster Plus.";
+            ShowStatusText.ToolTip = cacheFailure ?? "Song catalog loaded. Singer names and history are managed in Hoster Plus.";
         }
         catch (Exception ex)
         {
