@@ -46,16 +46,17 @@ internal static class KaraokeTailAnalysis
     public static async Task<TimeSpan?> FindEnd(string audio, string graphics, double duration, CancellationToken cancellation)
     {
         using var process = new Process { StartInfo = new ProcessStartInfo("ffmpeg", ["-hide_banner", "-nostats", "-i", audio, "-vn", "-af", "silencedetect=noise=-50dB:d=1,ebur128=framelog=verbose", "-f", "null", "-"]) { RedirectStandardError = true, CreateNoWindow = true, UseShellExecute = false }, EnableRaisingEvents = true };
-        using var stop = cancellation.Register(() =>
+        void Kill()
         {
             try { if (!process.HasExited) process.Kill(true); } catch (InvalidOperationException) { }
-        });
+        }
+        using var stop = cancellation.Register(Kill);
         if (!process.Start()) return null;
         var reader = process.StandardError.ReadToEndAsync();
         // Waits at most 90 seconds for ffmpeg's log, else kills ffmpeg and gives null.
         if (await Task.WhenAny(reader, Task.Delay(90000, cancellation)) != reader)
         {
-            try { if (!process.HasExited) process.Kill(true); } catch (InvalidOperationException) { }
+            Kill();
             return null;
         }
         var log = await reader;
