@@ -9,17 +9,16 @@ using System;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
-using MwinMedia=System.Windows.Media;
 namespace TordaLio;
 public sealed class RivetedBorder:Border{
-readonly MwinMedia.Pen framePen=new(Freeze(new MwinMedia.SolidColorBrush(MwinMedia.Color.FromArgb(248,9,11,12))),4.5),innerPen=new(Freeze(new MwinMedia.SolidColorBrush(MwinMedia.Color.FromArgb(245,184,192,196))),2.2),bevelPen=new(Freeze(new MwinMedia.SolidColorBrush(MwinMedia.Color.FromArgb(245,35,40,43))),1.4);readonly MwinMedia.LinearGradientBrush skirt=Freeze(new MwinMedia.LinearGradientBrush(MwinMedia.Color.FromRgb(206,212,215),MwinMedia.Color.FromRgb(42,48,52),90));
-readonly MwinMedia.Brush rivetFill=Freeze(new MwinMedia.RadialGradientBrush
-{GradientOrigin=new Point(.26,.2),Center=new Point(.5,.5),RadiusX=.82,RadiusY=.82,GradientStops={new MwinMedia.GradientStop(MwinMedia.Color.FromRgb(255,255,255),0),new MwinMedia.GradientStop(MwinMedia.Color.FromRgb(214,220,223),.32),new MwinMedia.GradientStop(MwinMedia.Color.FromRgb(111,120,125),.68),new MwinMedia.GradientStop(MwinMedia.Color.FromRgb(34,39,42),1)}});
-readonly MwinMedia.Brush rivetShadow=Freeze(new MwinMedia.SolidColorBrush(MwinMedia.Color.FromArgb(210,0,0,0)));
-readonly MwinMedia.Pen rivetOutline=new(Freeze(new MwinMedia.SolidColorBrush(MwinMedia.Color.FromRgb(17,19,20))),2.2);
-readonly MwinMedia.Pen rivetRim=new(Freeze(new MwinMedia.SolidColorBrush(MwinMedia.Color.FromArgb(220,239,243,245))),1.1);
-readonly MwinMedia.Pen rivetSlot=new(Freeze(new MwinMedia.SolidColorBrush(MwinMedia.Color.FromRgb(25,28,30))),2.4);
-readonly MwinMedia.Pen rivetMarkPen=new(Freeze(new MwinMedia.SolidColorBrush(MwinMedia.Color.FromArgb(230,255,255,255))),1.25);readonly MwinMedia.Brush rivetMarkBrush=Freeze(new MwinMedia.SolidColorBrush(MwinMedia.Color.FromArgb(180,255,255,255)));
+readonly Pen framePen=new(Freeze(new SolidColorBrush(Color.FromArgb(248,9,11,12))),4.5),innerPen=new(Freeze(new SolidColorBrush(Color.FromArgb(245,184,192,196))),2.2),bevelPen=new(Freeze(new SolidColorBrush(Color.FromArgb(245,35,40,43))),1.4);readonly LinearGradientBrush skirt=Freeze(new LinearGradientBrush(Color.FromRgb(206,212,215),Color.FromRgb(42,48,52),90));
+readonly Brush rivetFill=Freeze(new RadialGradientBrush
+{GradientOrigin=new Point(.26,.2),Center=new Point(.5,.5),RadiusX=.82,RadiusY=.82,GradientStops={new GradientStop(Color.FromRgb(255,255,255),0),new GradientStop(Color.FromRgb(214,220,223),.32),new GradientStop(Color.FromRgb(111,120,125),.68),new GradientStop(Color.FromRgb(34,39,42),1)}});
+readonly Brush rivetShadow=Freeze(new SolidColorBrush(Color.FromArgb(210,0,0,0)));
+readonly Pen rivetOutline=new(Freeze(new SolidColorBrush(Color.FromRgb(17,19,20))),2.2);
+readonly Pen rivetRim=new(Freeze(new SolidColorBrush(Color.FromArgb(220,239,243,245))),1.1);
+readonly Pen rivetSlot=new(Freeze(new SolidColorBrush(Color.FromRgb(25,28,30))),2.4);
+readonly Pen rivetMarkPen=new(Freeze(new SolidColorBrush(Color.FromArgb(230,255,255,255))),1.25);readonly Brush rivetMarkBrush=Freeze(new SolidColorBrush(Color.FromArgb(180,255,255,255)));
 /// <summary>
 /// These are saved only on the first call through ??=, so later calls never overwrite the originals
 /// with values already set for the frame.
