@@ -1,11 +1,9 @@
 /*
  * Supports the karaoke host window by reading singer lists from CSV files, collecting song folder
  * roots, holding JSON data shapes for ads and imported songs, and restarting a timer for MP4
- * changes. It also defines the song and singer-assignment models, a launcher that builds a muted
- * browser process, and an audio stage that changes pitch and tempo. ReadSingerCsv uses
- * FindCsvColumn to find the header columns and then looks up each row in caller-built song
- * dictionaries. PitchSampleProvider is pull-driven: each Read drains SoundTouch output and feeds
- * it more source audio as needed.
+ * changes. It also holds the quick-effect, song-extension and theme-key tables and a launcher
+ * that builds a muted browser process. ReadSingerCsv uses FindCsvColumn to find the header
+ * columns and then looks up each row in caller-built song dictionaries.
  */
 using System;
 using System.Collections.Concurrent;
@@ -23,7 +21,6 @@ using System.Windows.Controls;
 using System.Windows.Markup;
 using System.Windows.Threading;
 using LibVLCSharp.Shared;
-using LayerVlcMedia = LibVLCSharp.Shared.Media;
 using Microsoft.VisualBasic.FileIO;
 using Microsoft.Win32;
 using NAudio.Wave;
