@@ -277,13 +277,13 @@ public static class KaraokeSongFileFinder
         // 0.44 = 0.89 and qualifies, while artist 0.8 with title 0.8 gives 0.80 and is dropped.
         var bestScore = 0.84;
         FileEntry? best = null;
-        var bestFirstTrackDerivative = false;
+        var bestSwapped = false;
         var bestExactName = false;
 
-        foreach (var firstTrackDerivative in new[] { false, true })
+        foreach (var swapped in new[] { false, true })
         {
-            var wantedTrack = firstTrackDerivative ? artist : title;
-            var wantedArtist = firstTrackDerivative ? title : artist;
+            var wantedTrack = swapped ? artist : title;
+            var wantedArtist = swapped ? title : artist;
             var normalizedName = Normalize(wantedTrack);
             var artistTokens = GetTokens(wantedArtist)
                 .Where(token => token is not "THE" and not "AND")
@@ -337,12 +337,12 @@ public static class KaraokeSongFileFinder
 
                 bestScore = score;
                 best = file;
-                bestFirstTrackDerivative = firstTrackDerivative;
+                bestSwapped = swapped;
                 bestExactName = exactName;
             }
         }
 
-        return best == null ? null : new KaraokeSongFileMatch(best.Path, bestFirstTrackDerivative);
+        return best == null ? null : new KaraokeSongFileMatch(best.Path, bestSwapped);
     }
 
     /// <summary>

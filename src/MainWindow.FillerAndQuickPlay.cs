@@ -101,7 +101,7 @@ public partial class MainWindow : Window
         string priorStatus = ShowStatusText.Text;
         try
         {
-            var (catalogSong, resolvedPath, catalogUsedForTitle) = await ResolveHistorySongFileAsync(historySong);
+            var (catalogSong, resolvedPath, artistAndTitleWereReversed) = await ResolveHistorySongFileAsync(historySong);
             // An empty path and a file that is missing at this moment are both treated as having
             // no usable match.
             if (resolvedPath.Length == 0 || !File.Exists(resolvedPath))
@@ -111,10 +111,10 @@ public partial class MainWindow : Window
                     "Song File Not Found", MessageBoxButton.OK, MessageBoxImage.Warning);
                 return;
             }
-            // Without a catalog song, catalogUsedForTitle swaps the history fields: the history
-            // Artist becomes the title and SongName becomes the artist.
-            string songTitle = catalogSong?.Title ?? (catalogUsedForTitle ? historySong.Artist : historySong.SongName);
-            string songArtist = catalogSong?.Artist ?? (catalogUsedForTitle ? historySong.SongName : historySong.Artist);
+            // Without a catalog song, artistAndTitleWereReversed swaps the history fields: the
+            // history Artist becomes the title and SongName becomes the artist.
+            string songTitle = catalogSong?.Title ?? (artistAndTitleWereReversed ? historySong.Artist : historySong.SongName);
+            string songArtist = catalogSong?.Artist ?? (artistAndTitleWereReversed ? historySong.SongName : historySong.Artist);
             // A duplicate only sets a tooltip and returns, with no dialog, and the status text is
             // still restored.
             if (playlist.Any(existing => IsDuplicateSong(existing, songTitle, songArtist, resolvedPath)))

@@ -103,10 +103,10 @@ public partial class MainWindow : Window
 		if (Path.GetExtension(path).Equals(".mp4", StringComparison.OrdinalIgnoreCase))
 		{
 			var karaokeToken = baseName.IndexOf(" - Karaoke", StringComparison.OrdinalIgnoreCase);
-			var zhToken = baseName.IndexOf(" karaoke - ", StringComparison.OrdinalIgnoreCase);
+			var karaokeDashToken = baseName.IndexOf(" karaoke - ", StringComparison.OrdinalIgnoreCase);
 			// When both markers appear, " - Karaoke" wins over " karaoke - ". Everything from the
 			// chosen marker onward is cut off.
-			var token = karaokeToken >= 0 ? karaokeToken : zhToken;
+			var token = karaokeToken >= 0 ? karaokeToken : karaokeDashToken;
 			if (token >= 0) baseName = baseName[..token].TrimEnd();
 			// For example, "My Song  The Band - Karaoke Version" becomes "My Song  The Band". That
 			// splits into ["My Song", "The Band"], giving title "My Song" and artist "The Band".

@@ -42,7 +42,7 @@ public partial class MainWindow
         {
             // Snapshot of the key/value pairs, so the dictionary can be cleared and rebuilt in its
             // original order.
-            var sourceSongs = _singerPlaylists.ToArray();
+            var originalPlaylists = _singerPlaylists.ToArray();
             var destinationSongs = _singerPlaylists.TryGetValue(newName, out var existing)
                 ? existing : [];
             foreach (var song in _singerPlaylists[oldName])
@@ -64,7 +64,7 @@ public partial class MainWindow
             var destinationAlreadyExists = _singerPlaylists.ContainsKey(newName) &&
                 !oldName.Equals(newName, StringComparison.OrdinalIgnoreCase);
             _singerPlaylists.Clear();
-            foreach (var playlist in sourceSongs)
+            foreach (var playlist in originalPlaylists)
             {
                 // The old key keeps its position under the new name, unless the destination
                 // already exists; then it is dropped and the destination keeps its own position
@@ -100,10 +100,10 @@ public partial class MainWindow
             .Select(CorrectSingerName).ToArray();
         // The playback history gets the same reordering, but the list is cleared and refilled in
         // place instead of being replaced.
-        var honoursLastSalt = _localPlaybackHistory
+        var reordered = _localPlaybackHistory
             .OrderBy(entry => entry.Singer.Equals(newName, StringComparison.OrdinalIgnoreCase) ? 0 : 1).ToArray();
         _localPlaybackHistory.Clear();
-        _localPlaybackHistory.AddRange(honoursLastSalt);
+        _localPlaybackHistory.AddRange(reordered);
         for (var index = 0; index < _localPlaybackHistory.Count; index++)
             _localPlaybackHistory[index] = CorrectSingerName(_localPlaybackHistory[index]);
         // Session entries are corrected without reordering.
