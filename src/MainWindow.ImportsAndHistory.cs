@@ -400,7 +400,7 @@ public partial class MainWindow : Window
 		{
 			playlist = [];
 			_singerPlaylists[singerName] = playlist;
-			((ItemsControl)SingerList).Items.Add(CreateSingerListItem(singerName));
+			SingerList.Items.Add(CreateSingerListItem(singerName));
 			RecordDailySinger(singerName);
 			UpdateSingerListPresentation();
 		}
@@ -453,13 +453,13 @@ public partial class MainWindow : Window
 			// HISTORY must restore songs after a WPF failure or forced shutdown.
 			SaveRotation(saveShare: false);
 			_selectedSinger = singerName;
-			((Selector)SingerList).SelectedItem = ((ItemsControl)SingerList).Items.OfType<ListBoxItem>()
+			SingerList.SelectedItem = SingerList.Items.OfType<ListBoxItem>()
 				.FirstOrDefault(item => string.Equals(item.Tag as string, singerName, StringComparison.OrdinalIgnoreCase));
 			UpdateSingerDisplay();
 		}
 		SaveRotation(saveShare: false);
 		_selectedSinger = singerName;
-		((Selector)SingerList).SelectedItem = ((ItemsControl)SingerList).Items.OfType<ListBoxItem>()
+		SingerList.SelectedItem = SingerList.Items.OfType<ListBoxItem>()
 			.FirstOrDefault(item => string.Equals(item.Tag as string, singerName, StringComparison.OrdinalIgnoreCase));
 		UpdateSingerDisplay();
 		ShowStatusText.ToolTip = $"Added {added} songs for {singerName}; skipped {duplicates} duplicates and {unavailable} unavailable files.";
