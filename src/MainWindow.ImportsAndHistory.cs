@@ -233,7 +233,6 @@ public partial class MainWindow : Window
 		_historySearchPaths = null;
 	}
 
-	// HISTORY: opens the singer history window.
 	private void History_Click(object sender, RoutedEventArgs e)
 	{
 		// Archived entries pass through the singer-name correction, just as loaded playback
@@ -260,7 +259,6 @@ public partial class MainWindow : Window
 			{ Owner = this }.ShowDialog();
 	}
 
-	// PLAYBACK HISTORY
 	private void LoadPlaybackHistory()
 	{
 		// The primary file is tried before the backup, and missing files are skipped without
@@ -287,7 +285,6 @@ public partial class MainWindow : Window
 			ShowStatusText.ToolTip = "Saved history could not be read and will not be overwritten: " + _playbackHistoryReadError;
 	}
 
-	// SAVE PENDING SINGER PERFORMANCE
 	private void SavePendingSingerPerformance(bool completed = false)
 	{
 		// The playing state is read and cleared before recording, so a second call finds nothing
@@ -314,7 +311,6 @@ public partial class MainWindow : Window
 		}
 	}
 
-	// RECORD SINGER PLAYBACK
 	private bool RecordSingerPlayback(
 		string singerName,
 		SongAssignment assignment,
@@ -387,7 +383,6 @@ public partial class MainWindow : Window
 		}
 	}
 
-	// ADD HISTORY SONGS AND SINGER
 	private async Task AddHistorySongsAndSinger(
 		string singerName,
 		IReadOnlyList<SingerHistorySong> historySongs)
@@ -471,7 +466,6 @@ public partial class MainWindow : Window
 		} finally { ShowStatusText.Text = priorStatus; _historyImportInProgress = false; }
 	}
 
-	// RESOLVE HISTORY SONG FILE
 	private async Task<(Song? catalogSong, string filePath, bool artistAndTitleWereReversed)> ResolveHistorySongFileAsync(
 		SingerHistorySong historySong)
 	{
