@@ -412,7 +412,7 @@ public partial class MainWindow
 
         // Drive roots are scanned with every file included, together with the chosen folders and
         // the detected cloud roots.
-        await ScanSongLocationsAsync(availableRoots, includeAllFiles: true, additionalRoots: customCloudRoots, knownCloudRoots: knownCloudRoots);
+        await ScanSongLocationsAsync(availableRoots, fullSync: true, cloudFolders: customCloudRoots, knownCloudRoots: knownCloudRoots);
     }
 
     /// <summary>

@@ -54,13 +54,10 @@ namespace TordaLio
         /// </summary>
         private async Task ScanSongLocationsAsync(
             IReadOnlyList<string> folders,
-            bool includeAllFiles = false,
-            IReadOnlyList<string>? additionalRoots = null,
+            bool fullSync = false,
+            IReadOnlyList<string>? cloudFolders = null,
             IReadOnlyList<string>? knownCloudRoots = null)
         {
-            // Including every file is the full sync; extra roots are the custom cloud folders.
-            var fullSync = includeAllFiles;
-            var cloudFolders = additionalRoots;
             // The token source is stored in the shared field so code outside this method can reach
             // it while the scan runs. The finally block disposes it and clears the field.
             var cancellation = new CancellationTokenSource();
