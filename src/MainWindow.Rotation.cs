@@ -214,7 +214,7 @@ public partial class MainWindow
             string? databaseNote = null;
             // A catalogue read failure is kept as a note in the result message and does not stop
             // the folder results from being merged.
-            try { imported = await Task.Run(() => JustKaraokeRepository.ImportReadOnly("C:\\JSTFiles\\collections.mdb")); }
+            try { imported = await Task.Run(() => JustKaraokeRepository.ImportReadOnly(JustKaraokeRepository.DefaultDatabasePath)); }
             catch (Exception ex) { databaseNote = $"JustKaraoke history could not be refreshed: {ex.Message}"; }
             // Checked after both background steps, so a cancelled scan throws here before any
             // history or playlist is changed.
@@ -307,7 +307,7 @@ public partial class MainWindow
         {
             // The catalogue is only read; a failure goes to the catch block, and the library keeps
             // its previous songs.
-            var imported = await Task.Run(() => JustKaraokeRepository.ImportReadOnly("C:\\JSTFiles\\collections.mdb"));
+            var imported = await Task.Run(() => JustKaraokeRepository.ImportReadOnly(JustKaraokeRepository.DefaultDatabasePath));
             // Applied before caching, so the songs are available even if the local copy cannot be
             // written.
             ApplyImportedCatalog(imported);

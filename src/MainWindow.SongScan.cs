@@ -79,7 +79,7 @@ namespace TordaLio
                 string? databaseNote = null;
                 // The database refresh happens only on a full sync and only when the database file
                 // is present. A plain folder import skips it.
-                if (fullSync && File.Exists("C:\\JSTFiles\\collections.mdb"))
+                if (fullSync && File.Exists(JustKaraokeRepository.DefaultDatabasePath))
                 {
                     ShowStatusText.Text = "SYNCING SONG DATABASE...";
                     try
@@ -88,7 +88,7 @@ namespace TordaLio
                         // throws, the message is kept as a note for the final report and the file
                         // scan still goes ahead.
                         databaseImport = await Task.Run(() =>
-                            JustKaraokeRepository.ImportReadOnly("C:\\JSTFiles\\collections.mdb"));
+                            JustKaraokeRepository.ImportReadOnly(JustKaraokeRepository.DefaultDatabasePath));
                     }
                     catch (Exception ex)
                     {

@@ -593,7 +593,7 @@ public partial class MainWindow : Window
         UpdateFillerControls();
         // A JustKaraoke sync starts only if the library is still empty and the database exists at
         // this fixed path. It is not awaited.
-        if (_songLibrary.Count == 0 && File.Exists(@"C:\JSTFiles\collections.mdb"))
+        if (_songLibrary.Count == 0 && File.Exists(JustKaraokeRepository.DefaultDatabasePath))
         {
             SyncJustKaraokeAsync(true);
         }
