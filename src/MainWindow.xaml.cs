@@ -167,8 +167,7 @@ public partial class MainWindow : Window
     /// </summary>
     private const double FillerStartOffsetSeconds = 30;
     /// <summary>
-    /// Karaoke plays at this share of its level while a quick effect sounds; a seek is also kept
-    /// this many seconds short of the end.
+    /// Karaoke plays at this share of its level while a quick effect sounds.
     /// </summary>
     private const double KaraokeVolumeDuringQuickEffect = 0.35;
 
