@@ -94,14 +94,13 @@ public partial class MainWindow
     {
         // Tag holds the singer name used as the key, which SaveRotation reads back; Content is
         // only what is shown.
-        var item = new ListBoxItem
+        return new ListBoxItem
         {
             Content = singerName,
             Tag = singerName,
             Style = (Style)FindResource("SingerRotationItemStyle"),
             Padding = new Thickness(7, 2, 7, 2)
         };
-        return item;
     }
 
     /// <summary>
