@@ -810,11 +810,11 @@ namespace TordaLio
                 // Passes the whole loaded list, not the filtered grid view.
                 await _addAllSongsAndSinger(singer, _selectedSingerSongs);
                 HistoryCountText.Text = $"Finished adding songs for {singer}.";
-                if (sender is Button closeButton)
+                if (sender is Button doneButton)
                 {
                     // On success the button's original label is restored and it is re-enabled.
-                    closeButton.Content = originalButtonContent;
-                    closeButton.IsEnabled = true;
+                    doneButton.Content = originalButtonContent;
+                    doneButton.IsEnabled = true;
                 }
             }
             catch (Exception ex)

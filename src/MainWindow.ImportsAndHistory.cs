@@ -122,22 +122,22 @@ public partial class MainWindow : Window
 			}
 		}
 		// With no " - ", the whole name becomes the title and the artist stays empty.
-		var sep = baseName.Split(" - ", StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
+		var parts = baseName.Split(" - ", StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
 		var artist = string.Empty;
 		var title = baseName;
 		var number = string.Empty;
 
-		if (sep.Length >= 2)
+		if (parts.Length >= 2)
 		{
-			artist = sep[0];
-			title = string.Join(" - ", sep.Skip(1));
+			artist = parts[0];
+			title = string.Join(" - ", parts.Skip(1));
 			// A trailing part with any digit becomes the number. "Artist - Title - 01" gives
 			// number "01" and title "Title". "Artist - Title - Part 2" also loses "Part 2" from
 			// the title.
-			if (sep.Length >= 3 && sep[^1].Any(char.IsDigit))
+			if (parts.Length >= 3 && parts[^1].Any(char.IsDigit))
 			{
-				number = sep[^1];
-				title = string.Join(" - ", sep.Skip(1).SkipLast(1));
+				number = parts[^1];
+				title = string.Join(" - ", parts.Skip(1).SkipLast(1));
 			}
 		}
 
